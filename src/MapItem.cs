@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class MapItem : MonoBehaviour
+{
+    public string id;
+    public int layerIndex;
+}
