@@ -27,9 +27,15 @@ public static class Example
         ["createConfirmButton"] = "createDialog", ["createCancelButton"] = "createDialog", ["confirmationTitle"] = "confirmationDialog",
         ["confirmationText"] = "confirmationDialog", ["confirmationAcceptButton"] = "confirmationDialog",
         ["confirmationCancelButton"] = "confirmationDialog", ["searchInput"] = "branchSidebar", ["treeContent"] = "branchSidebar",
-        ["treeEmptyLabel"] = "branchSidebar", ["rowTemplate"] = "branchSidebar", ["historyMoreButton"] = "details",
+        ["treeEmptyLabel"] = "branchSidebar", ["rowTemplate"] = "branchSidebar", ["commitGraph"] = "details", ["historyMoreButton"] = "details",
         ["historyHintLabel"] = "details", ["customText"] = "customArea", ["applyButton"] = "customArea",
         ["parentInput"] = "customArea", ["parentLabel"] = "customArea",
+    };
+
+    // Text fields that are the captions of buttons.
+    static readonly Dictionary<string, string> captions = new Dictionary<string, string>
+    {
+        ["switchLabel"] = "switchButton", ["confirmationAcceptLabel"] = "confirmationAcceptButton", ["disclosureLabel"] = "disclosureButton",
     };
 
     public static void Main(string[] args)
@@ -88,13 +94,15 @@ public static class Example
     {
         var fields = owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
             .Where(f => f.GetValue(owner) == null && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)))
-            .OrderBy(f => placement.ContainsKey(f.Name)).ToList();
+            .OrderBy(f => captions.ContainsKey(f.Name)).ThenBy(f => placement.ContainsKey(f.Name)).ToList();
         foreach (FieldInfo field in fields)
         {
             Transform parent = under ?? owner.transform;
             if (placement.TryGetValue(field.Name, out string container))
-                parent = Find(owner.transform, container) ?? parent;
-            field.SetValue(owner, Create(field.FieldType, field.Name, parent));
+                parent = Find(parent, container) ?? parent;
+            field.SetValue(owner, captions.TryGetValue(field.Name, out string button)
+                ? ((Button)owner.GetType().GetField(button).GetValue(owner)).GetComponentInChildren<TMP_Text>()
+                : Create(field.FieldType, field.Name, parent));
         }
     }
 
@@ -145,10 +153,10 @@ public static class Example
         ((RectTransform)view.modal.transform).anchorMin = Vector2.zero;
         ((RectTransform)view.modal.transform).anchorMax = Vector2.one;
         ((RectTransform)view.modal.transform).sizeDelta = Vector2.zero;
-        foreach (string container in new[] { "details", "branchSidebar", "connectionDialog", "createDialog", "confirmationDialog" })
-            Make(container, view.window);
+        view.details = Make("details", view.window).transform as RectTransform;
+        Fill(view, view.window);
 
-        CollaborationCommitGraph graph = view.commitGraph = Make<CollaborationCommitGraph>("commitGraph", Find(view.window, "details"));
+        CollaborationCommitGraph graph = view.commitGraph;
         graph.scroll = Make<ScrollRect>("scroll", graph.transform);
         graph.scroll.viewport = Make("viewport", graph.scroll.transform).transform as RectTransform;
         graph.content = graph.scroll.content = Make("content", graph.scroll.viewport).transform as RectTransform;
@@ -156,20 +164,11 @@ public static class Example
         graph.nodeTemplate = Make<CollaborationCommitNode>("nodeTemplate", graph.content);
         Fill(graph.nodeTemplate);
 
-        CollaborationMergeDialog merge = view.mergeDialog = Make<CollaborationMergeDialog>("mergeDialog", view.window);
+        CollaborationMergeDialog merge = view.mergeDialog;
         merge.card = Make("card", merge.transform).transform as RectTransform;
         merge.customArea = Make("customArea", merge.card);
         Fill(merge, merge.card);
-
-        view.rowTemplate = Make<CollaborationBranchRow>("rowTemplate", Find(view.window, "branchSidebar"));
         Fill(view.rowTemplate);
-        view.rowTemplate.disclosureLabel = view.rowTemplate.disclosureButton.GetComponentInChildren<TMP_Text>();
-        Fill(view, view.window);
-        // These two are the captions of their buttons.
-        UnityEngine.Object.Destroy(view.switchLabel.gameObject);
-        UnityEngine.Object.Destroy(view.confirmationAcceptLabel.gameObject);
-        view.switchLabel = view.switchButton.GetComponentInChildren<TMP_Text>();
-        view.confirmationAcceptLabel = view.confirmationAcceptButton.GetComponentInChildren<TMP_Text>();
         foreach (GameObject root in built.ToArray()) root.SetActive(true);
     }
 
@@ -309,9 +308,9 @@ public static class Example
         {
             if (pair.Value is Button button)
                 output.WriteLine("button " + pair.Key + (button.interactable ? "" : " (disabled)")
-                    + " \"" + button.GetComponentInChildren<TMP_Text>()?.text + "\"");
+                    + " \"" + button.GetComponentInChildren<TMP_Text>()?.text.Replace("\n", " / ") + "\"");
             else if (pair.Value is TMP_InputField input)
-                output.WriteLine("input " + pair.Key + (input.interactable ? "" : " (disabled)") + " = \"" + input.text + "\"");
+                output.WriteLine("input " + pair.Key + (input.interactable ? "" : " (disabled)") + " = \"" + input.text.Replace("\n", " / ") + "\"");
             else if (pair.Value is TMP_Text text && !(text.transform.parent?.GetComponent<Button>() is Button))
                 output.WriteLine("text " + pair.Key + ": " + text.text.Replace("\n", " / "));
         }
