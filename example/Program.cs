@@ -244,7 +244,10 @@ public static class Example
                 case "show": Show(words.Length > 1 ? words[1] : "", output); break;
                 case "height": Height(Number(words[1]), Number(words[2]), output); break;
                 case "scan":
-                    var result = PathCollisionDetector.Scan();
+                    var options = new PathCollisionDetector.ScanOptions();
+                    if (words.Length > 1) options.MinWidthWorld = Number(words[1]);
+                    if (words.Length > 2) options.CellSizeSvg = Number(words[2]);
+                    var result = PathCollisionDetector.Scan(options);
                     output.WriteLine("scan: " + result.Message);
                     PathDetectionMarkers.Ensure().Show(result.Issues);
                     Show("marker", output);
