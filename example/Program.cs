@@ -184,8 +184,8 @@ public static class Example
         building.size = new Vector2(20, 20);
         var wall = Prototype<Wall>("wall", assemblies, new Vector3(30, 6, 2), new Vector3(15, 0, 0));
         wall.material = "brick";
-        wall.positionLine.Add(new Vector2(0, 0));
-        wall.positionLine.Add(new Vector2(60, 0));
+        wall.positionLine.Add(new Vector2(0, 1));
+        wall.positionLine.Add(new Vector2(60, 1));
         var mesh = Prototype<MeMesh>("mesh", assemblies, new Vector3(6, 8, 6), Vector3.zero);
         mesh.templated = true;
         mesh.template_ref = "tree";
