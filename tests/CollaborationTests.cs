@@ -47,6 +47,10 @@ public class CollaborationTests : IDisposable
     string Connect(string user = "dev01", string token = "secret", string url = null) => Run("click launcher", "click connectionButton",
         "type serverInput " + (url ?? server.Url), "type projectInput demo", "type userInput " + user, "type tokenInput " + token, "click connectButton");
 
+    // The graph's node of a commit; nodes of one second stand in the order of their ids.
+    static string Node(string id) => Example.Controls().First(c => c.Key.EndsWith(".metaLabel")
+        && ((TMPro.TMP_Text)c.Value).text.StartsWith(id.Substring(0, 10))).Key.Replace(".metaLabel", ".selectButton");
+
     string Publish(string message) => Run("type messageInput " + message, "click publishButton");
 
     // Another user's commit, straight to the server.
@@ -225,17 +229,16 @@ public class CollaborationTests : IDisposable
         string based = Post("commits", "{\"branch\":\"main\",\"parent\":\"\",\"message\":\"base\",\"files\":" + Files(("a.txt", "base")) + "}").Substring(7, 32);
         string left = Post("commits", "{\"branch\":\"main\",\"parent\":\"" + based + "\",\"message\":\"left\",\"files\":["
             + Files(("a.txt", "left")).Trim('[', ']') + "," + Png(png) + "]}").Substring(7, 32);
-        Post("commits", "{\"branch\":\"side\",\"parent\":\"" + based + "\",\"message\":\"right\",\"files\":["
-            + Files(("a.txt", "right"), ("b.txt", "new")).Trim('[', ']') + "," + Png(png.Concat(new byte[] { 0 }).ToArray()) + "]}");
+        string right = Post("commits", "{\"branch\":\"side\",\"parent\":\"" + based + "\",\"message\":\"right\",\"files\":["
+            + Files(("a.txt", "right"), ("b.txt", "new")).Trim('[', ']') + "," + Png(png.Concat(new byte[] { 0 }).ToArray()) + "]}").Substring(7, 32);
         Connect();
 
-        Run("click content[1].selectButton", "click mergeButton", "click content[0].selectButton", "click mergeButton");
+        Run("click " + Node(left), "click mergeButton", "click " + Node(right), "click mergeButton");
         var session = Panel.MergeSession;
         Assert.Equal(based, session.plan.ancestor);
         Assert.Equal(1, session.plan.automaticFiles);
         Assert.Equal(new[] { "a.txt", "tile.png" }, session.plan.conflicts.Select(c => c.key));
-        string shown = Run("show merge.");
-        Assert.True(shown.Contains("input merge.leftText = \"left\""), shown);
+        Assert.Contains("input merge.leftText = \"left\"", Run("show merge.leftText"));
         Assert.False(EditorScene.Find<CollaborationMergeDialog>().commitButton.interactable);
 
         Run("click merge.customButton", "type merge.customText both", "click merge.applyButton", "click merge.resetButton");
