@@ -1,8 +1,6 @@
 using System.Linq;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class CommitGraphModelTests
 {
     static CollaborationPanel.Commit C(string id, double created, params string[] parents) =>

@@ -3,6 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using Xunit;
+
+// The tests share the engine's static state, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Starts the example's editor scene on fresh folders and drives it as a user does.
 static class EditorScene
