@@ -242,7 +242,11 @@ public static class Example
                     break;
                 case "wait": Wait(Number(words[1])); break;
                 case "show": Show(words.Length > 1 ? words[1] : "", output); break;
-                case "height": Height(Number(words[1]), Number(words[2]), output); break;
+                case "height":
+                    float h = Height(Number(words[1]), Number(words[2]));
+                    output.WriteLine(string.Format(CultureInfo.InvariantCulture, "height at ({0}, {1}): {2:F3} ({3:F2} units)",
+                        words[1], words[2], h, h * Terrain.activeTerrain.terrainData.size.y));
+                    break;
                 case "scan":
                     var options = new PathCollisionDetector.ScanOptions();
                     if (words.Length > 1) options.MinWidthWorld = Number(words[1]);
@@ -294,8 +298,8 @@ public static class Example
         void Walk(Transform t, string prefix, string name)
         {
             if (!t.gameObject.activeSelf) return;
-            foreach (Component c in t.gameObject.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == t.gameObject))
-                if (c is Selectable || c is TMP_Text) found.Add(new KeyValuePair<string, Component>(prefix + name, c));
+            foreach (Component c in new Component[] { t.GetComponent<Selectable>(), t.GetComponent<TMP_Text>() })
+                if (c != null) found.Add(new KeyValuePair<string, Component>(prefix + name, c));
             string inner = t.name == "mergeDialog" ? "merge." : t.name.EndsWith("(Clone)") ? prefix + name + "." : prefix;
             int index = 0;
             foreach (Transform child in t)
@@ -341,13 +345,12 @@ public static class Example
             }
     }
 
-    static void Height(float x, float z, TextWriter output)
+    // The terrain's height sample nearest to world x, z, from 0 to 1.
+    public static float Height(float x, float z)
     {
         TerrainData data = Terrain.activeTerrain.terrainData;
         int last = data.heightmapResolution - 1;
-        int sx = Mathf.RoundToInt(x / data.size.x * last), sz = Mathf.RoundToInt(z / data.size.z * last);
-        float h = data.GetHeights(sx, sz, 1, 1)[0, 0];
-        output.WriteLine(string.Format(CultureInfo.InvariantCulture, "height at ({0}, {1}): {2:F3} ({3:F2} units)", x, z, h, h * data.size.y));
+        return data.GetHeights(Mathf.RoundToInt(x / data.size.x * last), Mathf.RoundToInt(z / data.size.z * last), 1, 1)[0, 0];
     }
 
     static void Tint(string name, TextWriter output)

@@ -29,17 +29,15 @@ public class CtrlZer : MonoBehaviour
 
     public void checkPointWithHeightmap()
     {
+        checkPoint();
         MetaMap.instance.EnsurePreTerrain();
         GrayScaleImage data = MetaMap.instance.m_preTerrain?.data;
-        GrayScaleImage copy = null;
-        if (data != null)
-        {
-            copy = new GrayScaleImage(data.Width, data.Height);
-            for (int y = 0; y < data.Height; y++)
-                for (int x = 0; x < data.Width; x++)
-                    copy[y, x] = data[y, x];
-        }
-        steps.Push(new Step { items = new List<MapItem>(MetaMap.instance.defaultLayer.mapItems), heights = copy });
+        if (data == null) return;
+        GrayScaleImage copy = new GrayScaleImage(data.Width, data.Height);
+        for (int y = 0; y < data.Height; y++)
+            for (int x = 0; x < data.Width; x++)
+                copy[y, x] = data[y, x];
+        steps.Peek().heights = copy;
     }
 
     private void Update()

@@ -27,12 +27,7 @@ static class EditorScene
     public static T Find<T>() where T : Component =>
         EngineHost.RootObjects.SelectMany(g => g.GetComponentsInChildren<T>(true)).First();
 
-    public static float Height(float x, float z)
-    {
-        TerrainData data = Terrain.activeTerrain.terrainData;
-        int last = data.heightmapResolution - 1;
-        return data.GetHeights(Mathf.RoundToInt(x / data.size.x * last), Mathf.RoundToInt(z / data.size.z * last), 1, 1)[0, 0];
-    }
+    public static float Height(float x, float z) => Example.Height(x, z);
 
     // Runs frames until the condition holds, as the awaited server calls finish inside frames.
     public static void Until(Func<bool> done)
