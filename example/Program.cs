@@ -177,8 +177,8 @@ public static class Example
         void Add(string name, Action action) => ((Button)Create(typeof(Button), name, toolbar)).onClick.AddListener(() => action());
         Add("brushButton", () => ToolController.inste.setToolWithIndex(0));
         Add("smudgeButton", () => ToolController.inste.setToolWithIndex(1));
-        foreach (string type in new[] { "Building", "MeRect", "Wall", "MeMesh" })
-            Add("erase" + type + "Button", () => ToolController.inste.setEraserType(type));
+        // Eraser erases rectangles only, and buildings are the rectangles that this scene places.
+        Add("eraseBuildingButton", () => ToolController.inste.setEraserType("Building"));
 
         var building = Prototype<Building>("building", assemblies, new Vector3(10, 10, 10), new Vector3(5, 0, -5));
         building.size = new Vector2(20, 20);

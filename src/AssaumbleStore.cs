@@ -35,7 +35,9 @@ public class AssaumbleStore
                 if (wall.positionLine.Count > 0) origin = wall.positionLine[0];
             }
             Vector2 world = MathOfRwrme.SvgPosToU3dPos(origin);
-            item.transform.position = new Vector3(world.x, prototype.transform.position.y, world.y);
+            Vector3 ground = new Vector3(world.x, 0f, world.y);
+            ground.y = Terrain.activeTerrain.SampleHeight(ground) + prototype.transform.position.y;
+            item.transform.position = ground;
             item.gameObject.SetActive(true);
             MetaMap.instance.defaultLayer.mapItems.Add(item);
         }

@@ -199,7 +199,14 @@ public sealed class CollaborationPanel : MonoBehaviour
             return;
         }
         await LoadRemote();
-        await SwitchTo(new Checkout { branch = CurrentBranch, head = Head(CurrentBranch) }, true);
+        Checkout backup = CurrentReady && CanSubmit
+            ? new Checkout { branch = checkout.branch, detached = true, head = checkout.head, digest = checkout.digest } : null;
+        // Unsubmitted edits are backed up as the working copy of the node they were made on, which
+        // no switch to the line overwrites and which loading that node restores.
+        if (backup != null) SaveWorkingCopy(backup);
+        string branch = CurrentBranch ?? DefaultBranch;
+        await SwitchTo(new Checkout { branch = branch, head = Head(branch) }, true);
+        if (backup != null) Status += "，本地修改已备份为节点 " + Short(backup.head) + " 的工作副本";
     });
 
     public void Publish(string message) => Run("正在提交…", async () =>
@@ -381,10 +388,10 @@ public sealed class CollaborationPanel : MonoBehaviour
             : new Checkout { branch = SelectedBranch, head = SelectedRevision };
     }
 
-    void SaveWorkingCopy()
+    void SaveWorkingCopy(Checkout current = null)
     {
         // A map that was never loaded from or published to the project is kept as "local".
-        Checkout current = checkout ?? new Checkout { branch = "local", digest = "" };
+        current = current ?? checkout ?? new Checkout { branch = "local", digest = "" };
         MapFile[] files = ReadMap();
         CollaborationWorkspaceStore.Save(WorkspacePath(current), new Workspace
         {

@@ -167,15 +167,24 @@ public class CollaborationTests : IDisposable
     [Fact]
     public void LoadingANodeKeepsTheWorkingCopyAndReturnsToIt()
     {
+        // Get latest with nothing loaded yet takes main's head.
+        Post("commits", "{\"branch\":\"main\",\"parent\":\"\",\"message\":\"theirs\",\"files\":" + Files(("map.svg", "v0")) + "}");
+        Connect();
+        Run("click updateButton", "click confirmationAcceptButton");
+        Assert.Equal("v0", Map("map.svg"));
+        Assert.Equal("main", Panel.CurrentBranch);
+        Run("click reloadButton");
         Connect();
         Write("map.svg", "v1");
         Publish("first");
+        string first = Panel.CurrentHead;
         Write("map.svg", "v2");
         Write("extra.txt", "x");
         Publish("second");
+        string second = Panel.CurrentHead;
         Write("map.svg", "local edit");
 
-        Run("click content[1].selectButton", "click switchButton", "click confirmationAcceptButton");
+        Run("click " + Node(first), "click switchButton", "click confirmationAcceptButton");
         Assert.Equal("v1", Map("map.svg"));
         Assert.False(File.Exists(Path.Combine(EditorScene.MapFolder, "extra.txt")));
         Assert.True(Panel.IsDetached);
@@ -191,11 +200,15 @@ public class CollaborationTests : IDisposable
         Run("click reloadButton");
         Connect();
 
-        // Get latest: the line's newest node, the edits kept as the line's working copy.
+        // Get latest: the line's newest node, the edits backed up on the node they were made on.
         Post("commits", "{\"branch\":\"main\",\"parent\":\"" + Panel.CurrentHead + "\",\"message\":\"theirs\",\"files\":" + Files(("map.svg", "v4")) + "}");
         Run("click updateButton", "click confirmationAcceptButton");
         Assert.Equal("v4", Map("map.svg"));
         Assert.Equal(Panel.Branches.Single().head, Panel.CurrentHead);
+        Run("click reloadButton");
+        Connect();
+        Run("click " + Node(second), "click switchButton", "click confirmationAcceptButton");
+        Assert.Equal("local edit", Map("map.svg"));
     }
 
     [Fact]

@@ -64,6 +64,12 @@ public class MapToolsTests
         var second = (Building)Items[1];
         Assert.Equal(new Vector2(604, 1452), second.position);
         Assert.Equal(new Vector3(302, 0, 298), second.transform.position);
+
+        // On raised ground the item stands on the terrain, so the next click there meets it.
+        EditorScene.Run("click brushButton", "mouse down 400 400", "mouse up 400 400",
+            "click placeBuildingButton", "mouse down 400 400", "mouse up 400 400", "mouse down 400 400", "mouse up 400 400");
+        Assert.Equal(new[] { 1, 2, 1, 2 }, Items.Select(i => i.layerIndex));
+        Assert.Equal(new Vector3(400, 50, 400), Items[2].transform.position);
     }
 
     [Fact]

@@ -113,6 +113,14 @@ namespace UnityEngine
         public TerrainData terrainData;
         public static Terrain activeTerrain => EngineHost.gameObjects.Where(g => g.activeInHierarchy)
             .Select(g => g.GetComponent<Terrain>()).LastOrDefault(t => t != null && t.enabled);
+
+        /// <summary>The surface height at a world point, above the terrain's own position, clamped to its bounds.</summary>
+        public float SampleHeight(Vector3 worldPosition)
+        {
+            Vector3 local = worldPosition - transform.position;
+            Vector3 size = terrainData.size;
+            return terrainData.HeightAt(Mathf.Clamp01(local.x / size.x), Mathf.Clamp01(local.z / size.z)) * size.y;
+        }
     }
 
     public sealed class TerrainData : Object
