@@ -348,9 +348,8 @@ public static class Example
     // The terrain's height sample nearest to world x, z, from 0 to 1.
     public static float Height(float x, float z)
     {
-        TerrainData data = Terrain.activeTerrain.terrainData;
-        int last = data.heightmapResolution - 1;
-        return data.GetHeights(Mathf.RoundToInt(x / data.size.x * last), Mathf.RoundToInt(z / data.size.z * last), 1, 1)[0, 0];
+        Terrain terrain = Terrain.activeTerrain;
+        return terrain.SampleHeight(new Vector3(x, 0, z)) / terrain.terrainData.size.y;
     }
 
     static void Tint(string name, TextWriter output)
