@@ -43,9 +43,11 @@ public class HeightSmudge : Tool
         int minY = Mathf.Max(0, curY - radius);
         int maxY = Mathf.Min(texRes - 1, curY + radius);
 
-        for (int y = minY; y <= maxY; y++)
+        // Each axis runs away from the previous cursor, so every source is read before it is written.
+        int stepY = lastY < curY ? -1 : 1, stepX = lastX < curX ? -1 : 1;
+        for (int y = stepY < 0 ? maxY : minY; y >= minY && y <= maxY; y += stepY)
         {
-            for (int x = minX; x <= maxX; x++)
+            for (int x = stepX < 0 ? maxX : minX; x >= minX && x <= maxX; x += stepX)
             {
                 // Each pixel pulls from the same offset around the previous cursor. With last
                 // (100,100) and current (103,100), pixel (103,100) reads (100,100).
@@ -53,8 +55,6 @@ public class HeightSmudge : Tool
                 int srcX = lastX + (x - curX);
                 if (srcY >= 0 && srcY < texRes && srcX >= 0 && srcX < texRes)
                 {
-                    // Sources are read from the image being written. Where the boxes overlap, a
-                    // value already changed in this pass may be read.
                     data[y, x] = Mathf.Lerp(data[y, x], data[srcY, srcX], strength);
                 }
             }

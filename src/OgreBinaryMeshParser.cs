@@ -281,9 +281,11 @@ public static class OgreBinaryMeshParser
             if (nid == null || !(nid == M_GEOMETRY || nid == M_SUBMESH_OPERATION
                 || nid == M_SUBMESH_BONE_ASSIGNMENT || nid == M_SUBMESH_TEXTURE_ALIAS))
                 break;            // anything unrecognised ends the sub-mesh
-            // Past the declared end, only geometry and operation chunks are still consumed. Bone
-            // assignments and texture aliases are left in place for the outer loop.
-            if (r.Tell >= end && nid != M_GEOMETRY && nid != M_SUBMESH_OPERATION)
+            // Past the declared end, only the sub-mesh's own geometry (when it has none yet) and
+            // operation chunks are still consumed. Bone assignments, texture aliases and a
+            // mesh-level shared geometry are left in place for the outer loop.
+            if (r.Tell >= end && !(nid == M_GEOMETRY && !sm.UseSharedVertices && sm.Geometry == null)
+                && nid != M_SUBMESH_OPERATION)
                 break;             // boundary reached → leave for outer loop
             ushort cid; uint len; int dend;
             r.ReadChunkHeader(out cid, out len, out dend);

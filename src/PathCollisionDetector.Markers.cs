@@ -219,7 +219,14 @@ public sealed class PathDetectionMarkers : MonoBehaviour
         var col = go.GetComponent<Collider>();
         if (col != null)
         {
-            Destroy(col);
+            if (Application.isPlaying)
+            {
+                Destroy(col);
+            }
+            else
+            {
+                DestroyImmediate(col);
+            }
         }
 
         // A Quad faces along Z by default; tilting it 90° about X lays it flat in the XZ plane, so

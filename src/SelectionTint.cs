@@ -25,11 +25,25 @@ public class SelectionTint : MonoBehaviour
             if (r.sharedMaterial == null || !r.sharedMaterial.HasProperty("_Color")) continue;
             // The block alone carries the tinted _Color, so the material's color stays the base.
             // The tint is recomputed each frame rather than compounding.
-            Color srcColor = r.material.color;
+            Color srcColor = r.sharedMaterial.color;
             Color dstColor = Color.Lerp(srcColor, TINT_TARGET, STRENGTH);
             // Fetching the existing block first keeps any other properties it already holds.
             r.GetPropertyBlock(mpb);
             mpb.SetColor("_Color", dstColor);
+            r.SetPropertyBlock(mpb);
+        }
+    }
+
+    // 取消选中（禁用或销毁本组件）时把兄弟 Renderer 的 _Color 还原为材质本色；重新启用后 LateUpdate 再混色。
+    private void OnDisable()
+    {
+        if (transform.parent == null) return;
+        foreach (Renderer r in transform.parent.GetComponentsInChildren<Renderer>())
+        {
+            if (r.gameObject == gameObject) continue;
+            if (r.sharedMaterial == null || !r.sharedMaterial.HasProperty("_Color")) continue;
+            r.GetPropertyBlock(mpb);
+            mpb.SetColor("_Color", r.sharedMaterial.color);
             r.SetPropertyBlock(mpb);
         }
     }

@@ -51,6 +51,11 @@ public class OgreMeshTests
         Assert.Equal(new[] { 2, 1, 70000 }, mesh.SubMeshes[1].Indices);
         Assert.False(mesh.SubMeshes[1].UseSharedVertices);
         Assert.Equal(3, OgreBinaryMeshParser.GeometryToArrays(mesh.SubMeshes[1].Geometry).Positions.Length);
+
+        // Shared geometry written after a sub-mesh that uses it still belongs to the mesh.
+        var late = OgreBinaryMeshParser.Parse(Cat(Header(), Chunk(0x3000, new byte[] { 0 }, SubMesh("Rock/Moss", true, false, 0, 1, 2), Geometry())));
+        Assert.Null(late.SubMeshes[0].Geometry);
+        Assert.Equal(3, OgreBinaryMeshParser.GeometryToArrays(late.Shared).Positions.Length);
     }
 
     [Fact]

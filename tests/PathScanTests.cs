@@ -121,7 +121,8 @@ public class PathScanTests
         var parent = new GameObject("parent");
         var a = GameObject.CreatePrimitive(PrimitiveType.Cube);
         a.transform.SetParent(parent.transform);
-        a.GetComponent<Renderer>().sharedMaterial.color = new Color(1, 0, 0);
+        var material = a.GetComponent<Renderer>().sharedMaterial;
+        material.color = new Color(1, 0, 0);
         var tint = GameObject.CreatePrimitive(PrimitiveType.Quad);
         tint.transform.SetParent(parent.transform);
         tint.AddComponent<SelectionTint>();
@@ -131,8 +132,20 @@ public class PathScanTests
         var block = new MaterialPropertyBlock();
         a.GetComponent<Renderer>().GetPropertyBlock(block);
         Assert.Equal(new Color(0.65f, 0.35f, 0.35f).ToString(), block.GetColor("_Color").ToString());
-        Assert.Equal(new Color(1, 0, 0).ToString(), a.GetComponent<Renderer>().material.color.ToString());
+        Assert.Same(material, a.GetComponent<Renderer>().sharedMaterial);
+        Assert.Equal(new Color(1, 0, 0).ToString(), material.color.ToString());
         tint.GetComponent<Renderer>().GetPropertyBlock(block);
         Assert.True(block.isEmpty);
+
+        // Deselecting, by disabling or destroying the tint, gives the siblings their own color back.
+        var selection = tint.GetComponent<SelectionTint>();
+        selection.enabled = false;
+        a.GetComponent<Renderer>().GetPropertyBlock(block);
+        Assert.Equal(material.color.ToString(), block.GetColor("_Color").ToString());
+        selection.enabled = true;
+        EngineHost.RunFrame();
+        UnityEngine.Object.Destroy(selection);
+        a.GetComponent<Renderer>().GetPropertyBlock(block);
+        Assert.Equal(material.color.ToString(), block.GetColor("_Color").ToString());
     }
 }

@@ -272,8 +272,19 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
+        bool isEnabled = true;
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                if (!value && this is MonoBehaviour mb && mb.awoken && gameObject.activeInHierarchy) mb.Call("OnDisable");
+            }
+        }
     }
 
     public class MonoBehaviour : Behaviour
@@ -306,6 +317,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             EngineHost.behaviours.Remove(this);
+            if (awoken && isActiveAndEnabled) Call("OnDisable");
             if (awoken) Call("OnDestroy");
             destroyed = true;
         }
