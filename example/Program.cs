@@ -175,10 +175,10 @@ public static class Example
     static void BuildToolbar(Transform toolbar, Transform assemblies)
     {
         void Add(string name, Action action) => ((Button)Create(typeof(Button), name, toolbar)).onClick.AddListener(() => action());
-        Add("brushButton", () => ToolController.inste.setToolWithIndex(0));
-        Add("smudgeButton", () => ToolController.inste.setToolWithIndex(1));
+        Add("brushButton", () => ToolController.instance.setToolWithIndex(0));
+        Add("smudgeButton", () => ToolController.instance.setToolWithIndex(1));
         // Eraser erases rectangles only, and buildings are the rectangles that this scene places.
-        Add("eraseBuildingButton", () => ToolController.inste.setEraserType("Building"));
+        Add("eraseBuildingButton", () => ToolController.instance.setEraserType("Building"));
 
         var building = Prototype<Building>("building", assemblies, new Vector3(10, 10, 10), new Vector3(5, 0, -5));
         building.size = new Vector2(20, 20);
@@ -326,10 +326,10 @@ public static class Example
                 output.WriteLine("item " + item.GetType().Name + " " + item.id + " layer " + item.layerIndex + " at "
                     + item.transform.position + (item.gameObject.activeSelf ? "" : " (inactive)")
                     + (MetaMap.instance.defaultLayer.mapItems.Contains(item) ? "" : " (not in map)"));
-        LineRenderer drag = ToolController.inste.GetDragVisualizer();
+        LineRenderer drag = ToolController.instance.GetDragVisualizer();
         if ("drag".StartsWith(filter) && drag.enabled)
             output.WriteLine("drag rectangle " + string.Join(" ", Enumerable.Range(0, drag.positionCount).Select(i => drag.GetPosition(i).ToString())));
-        GameObject marker = ToolController.inste.ToolVisPartInstance;
+        GameObject marker = ToolController.instance.ToolVisPartInstance;
         if ("brush".StartsWith(filter) && marker != null)
             output.WriteLine("brush marker at " + marker.transform.position + " scale " + marker.transform.localScale);
         if (PathDetectionMarkers.Instance != null && "marker".StartsWith(filter))

@@ -31,5 +31,5 @@ public class AssaumblePlaceTool : Tool
         AssaumbleStore.PlaceAt(MathOfRwrme.U3dPosToSvgPos(position), layer);
     }
 
-    public void Activate() => ToolController.inste.setToolWithIndex(23);
+    public void Activate() => ToolController.instance.setToolWithIndex(23);
 }

@@ -58,7 +58,7 @@ public class CtrlZer : MonoBehaviour
         if (step.heights != null)
         {
             MetaMap.instance.m_preTerrain.data = step.heights;
-            Syncer.instence.ApplyPreHeightToTerrain();
+            Syncer.instance.ApplyPreHeightToTerrain();
         }
     }
 }

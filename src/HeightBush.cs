@@ -9,12 +9,12 @@ public class HeightBush : Tool
     public float hardness = 1f;
 
     public HeightBush(string name) : base(name) {
-        visPart = ToolController.inste.heightChangerVisPart;
+        visPart = ToolController.instance.heightChangerVisPart;
     }
 
     public override void updateVisPart()
     {
-        if (ToolController.inste.ToolVisPartInstance == null) return;
+        if (ToolController.instance.ToolVisPartInstance == null) return;
 
         Terrain activeTerrain = Terrain.activeTerrain;
         if (activeTerrain == null || activeTerrain.terrainData == null) return;
@@ -27,9 +27,9 @@ public class HeightBush : Tool
         // This rounds to the same even width as the radius in ApplyHeightBrush, measured in
         // heightmap samples. A range of 7 gives radius 4 and diameter 8. A range of 10 gives 10.
         float diameter = 2f * Mathf.CeilToInt(range * 0.5f);
-        ToolController.inste.ToolVisPartInstance.transform.localScale = new Vector3(diameter * stepX, 1f, diameter * stepZ);
+        ToolController.instance.ToolVisPartInstance.transform.localScale = new Vector3(diameter * stepX, 1f, diameter * stepZ);
 
-        Camera cam = ToolController.inste.orthographicCamera != null ? ToolController.inste.orthographicCamera : Camera.main;
+        Camera cam = ToolController.instance.orthographicCamera != null ? ToolController.instance.orthographicCamera : Camera.main;
         if (cam == null) return;
 
         RaycastHit[] hits = Physics.RaycastAll(cam.ScreenPointToRay(Input.mousePosition), Mathf.Infinity);
@@ -43,7 +43,7 @@ public class HeightBush : Tool
             if (hit.collider == null) continue;
             if (hit.collider.GetComponent<Terrain>() != null || hit.collider is TerrainCollider)
             {
-                ToolController.inste.ToolVisPartInstance.transform.position = hit.point;
+                ToolController.instance.ToolVisPartInstance.transform.position = hit.point;
                 return;
             }
         }
@@ -75,8 +75,8 @@ public class HeightBush : Tool
         Terrain terrain = currentTerrain ?? Terrain.activeTerrain;
         if (terrain == null) return;
 
-        float mapWidth = (MapImporter.instate != null) ? MapImporter.instate.pageWorldX : terrain.terrainData.size.x;
-        float mapHeight = (MapImporter.instate != null) ? MapImporter.instate.pageWorldZ : terrain.terrainData.size.z;
+        float mapWidth = (MapImporter.instance != null) ? MapImporter.instance.pageWorldX : terrain.terrainData.size.x;
+        float mapHeight = (MapImporter.instance != null) ? MapImporter.instance.pageWorldZ : terrain.terrainData.size.z;
 
         int texRes = data.Width;
         Vector3 relativePos = worldPos - terrain.transform.position;
@@ -112,15 +112,15 @@ public class HeightBush : Tool
             }
         }
 
-        if (Syncer.instence != null)
+        if (Syncer.instance != null)
         {
             // Only the touched rectangle is previewed. The terrain itself is written in EndUse.
-            Syncer.instence.ApplyBrushHeightPreview(minX, minY, maxX, maxY);
+            Syncer.instance.ApplyBrushHeightPreview(minX, minY, maxX, maxY);
         }
     }
 
     public override void EndUse()
     {
-        if (Syncer.instence != null) Syncer.instence.ApplyPreHeightToTerrain();
+        if (Syncer.instance != null) Syncer.instance.ApplyPreHeightToTerrain();
     }
 }

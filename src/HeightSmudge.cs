@@ -25,8 +25,8 @@ public class HeightSmudge : Tool
         Terrain terrain = currentTerrain ?? Terrain.activeTerrain;
         if (terrain == null) return;
 
-        float mapWidth = (MapImporter.instate != null) ? MapImporter.instate.pageWorldX : terrain.terrainData.size.x;
-        float mapHeight = (MapImporter.instate != null) ? MapImporter.instate.pageWorldZ : terrain.terrainData.size.z;
+        float mapWidth = (MapImporter.instance != null) ? MapImporter.instance.pageWorldX : terrain.terrainData.size.x;
+        float mapHeight = (MapImporter.instance != null) ? MapImporter.instance.pageWorldZ : terrain.terrainData.size.z;
 
         int texRes = data.Width;
         Vector3 localCur = currentPos - terrain.transform.position;
@@ -60,13 +60,13 @@ public class HeightSmudge : Tool
             }
         }
 
-        if (Syncer.instence != null) Syncer.instence.ApplyBrushHeightPreview(minX, minY, maxX, maxY);
+        if (Syncer.instance != null) Syncer.instance.ApplyBrushHeightPreview(minX, minY, maxX, maxY);
         // Each step moves heights only by its own offset.
         lastPos = currentPos;
     }
 
     public override void EndUse()
     {
-        if (Syncer.instence != null) Syncer.instence.ApplyPreHeightToTerrain();
+        if (Syncer.instance != null) Syncer.instance.ApplyPreHeightToTerrain();
     }
 }

@@ -5,11 +5,11 @@ using UnityEngine;
 /// </summary>
 public class Syncer : MonoBehaviour
 {
-    public static Syncer instence;
+    public static Syncer instance;
 
     private void Awake()
     {
-        instence = this;
+        instance = this;
     }
 
     public void ApplyBrushHeightPreview(int minX, int minY, int maxX, int maxY)

@@ -7,7 +7,7 @@ using UnityEngine;
 /// </summary>
 public class ToolController : MonoBehaviour
 {
-    public static ToolController inste;
+    public static ToolController instance;
 
     public Camera orthographicCamera;
     // The brush marker; the selected tool's visPart is copied into ToolVisPartInstance.
@@ -21,7 +21,7 @@ public class ToolController : MonoBehaviour
 
     private void Awake()
     {
-        inste = this;
+        instance = this;
 
         GameObject line = new GameObject("dragVisualizer");
         line.transform.SetParent(transform, false);

@@ -19,7 +19,7 @@ public class MapToolsTests
         Assert.Equal(0.5f, EditorScene.Height(228, 200), 3);
         Assert.InRange(EditorScene.Height(216, 200), 0.01f, 0.5f);
 
-        GameObject marker = ToolController.inste.ToolVisPartInstance;
+        GameObject marker = ToolController.instance.ToolVisPartInstance;
         Assert.Equal(new Vector3(228, 50, 200), marker.transform.position);
         Assert.Equal(new Vector3(40, 1, 40), marker.transform.localScale);
     }
@@ -43,9 +43,9 @@ public class MapToolsTests
         var edge = EditorScene.Item<Building>("edge", 1, new Vector2(400, 1700));
         var outside = EditorScene.Item<Building>("outside", 1, new Vector2(500, 1700));
 
-        ToolController.inste.setEraserType("Building");
+        ToolController.instance.setEraserType("Building");
         EditorScene.Run("mouse down 100 100", "mouse drag 200 200");
-        LineRenderer box = ToolController.inste.GetDragVisualizer();
+        LineRenderer box = ToolController.instance.GetDragVisualizer();
         Assert.True(box.enabled);
         Assert.Equal(new Vector3(200, 10, 100), box.GetPosition(1));
         EditorScene.Run("mouse up 200 200");
@@ -76,7 +76,7 @@ public class MapToolsTests
     public void NoAssemblyPlacesNothingAndTakesNoUndoStep()
     {
         var kept = EditorScene.Item<Building>("kept", 1, new Vector2(300, 1700));
-        ToolController.inste.setEraserType("Building");
+        ToolController.instance.setEraserType("Building");
         EditorScene.Run("mouse down 100 100", "mouse drag 200 200", "mouse up 200 200");
         string log = EditorScene.Run("click placeBuildingButton");
         AssaumbleStore.Current = null;
