@@ -8,7 +8,7 @@ public class AssaumblePlaceTool : Tool
 {
     public AssaumblePlaceTool(string name) : base(name) { }
 
-    public override void startUse(Vector3 position, GameObject hitO)
+    public override void startUse(Vector3 position, GameObject hitObject)
     {
         if (AssaumbleStore.Current == null)
         {
@@ -22,10 +22,10 @@ public class AssaumblePlaceTool : Tool
 
         // 点到了已有 layer 上就放到它再之上一层，否则放在第 1 层。
         int layer = 1;
-        if (hitO != null)
+        if (hitObject != null)
         {
-            MapItem mI = hitO.GetComponent<MapItem>();
-            if (mI != null) layer = mI.layerIndex + 1;
+            MapItem mapItem = hitObject.GetComponent<MapItem>();
+            if (mapItem != null) layer = mapItem.layerIndex + 1;
         }
 
         AssaumbleStore.PlaceAt(MathOfRwrme.U3dPosToSvgPos(position), layer);

@@ -42,10 +42,10 @@ public sealed class CollaborationCommitNode : MonoBehaviour
         selectButton.onClick.AddListener(() => {
             // Two clicks within 0.35 s of unscaled time count as a double-click, unaffected by
             // timeScale. Both clicks select, and the second also activates.
-            bool double3d = clickTime >= 0f && Time.unscaledTime - clickTime < 0.35f;
+            bool doubleClick = clickTime >= 0f && Time.unscaledTime - clickTime < 0.35f;
             clickTime = Time.unscaledTime;
             select(revision);
-            if (double3d) activate();
+            if (doubleClick) activate();
         });
     }
     static string Short(string id) { return id.Substring(0, Mathf.Min(10, id.Length)); }

@@ -14,7 +14,7 @@ public class Eraser : Tool
         controller = toolController;
     }
 
-    public override void startUse(Vector3 position, GameObject hitO)
+    public override void startUse(Vector3 position, GameObject hitObject)
     {
         Debug.Log($"开始拖选，起点: {position}");
 

@@ -72,22 +72,21 @@ public static class OgreBinaryMeshParser
             // Any other chunk here leaves a result holding only the version.
             ushort? next = r.PeekChunkId();
             if (next == M_MESH)
-                fullMeshChunk();
+                ParseMeshChunk();
         }
         return mesh;
 
-        void fullMeshChunk()
+        void ParseMeshChunk()
         {
-            int chunkStart;
+            int chunkEnd;
             ushort id; uint len;
-            r.ReadChunkHeader(out id, out len, out chunkStart);
-            // ReadChunkHeader returns the chunk's end offset here, not its start. The clamp keeps
-            // the loop and the final skip inside the buffer when the declared length runs past the
-            // data.
-            if (chunkStart > r.Length) chunkStart = r.Length;   // sanity clamp
+            r.ReadChunkHeader(out id, out len, out chunkEnd);
+            // The clamp keeps the loop and the final skip inside the buffer when the declared
+            // length runs past the data.
+            if (chunkEnd > r.Length) chunkEnd = r.Length;   // sanity clamp
             // Consumes the one-byte flag that sits before the sub-chunks.
             bool skeletal = r.ReadBool();
-            while (r.Tell < chunkStart)
+            while (r.Tell < chunkEnd)
             {
                 int mark = r.Tell;
                 ushort cid; uint clen; int cend;
@@ -119,7 +118,7 @@ public static class OgreBinaryMeshParser
                 else SkipToChunkEnd(r, cend);
             }
             // Skip only moves forward, so a chunk already overrun is never re-read.
-            SkipToChunkEnd(r, chunkStart);
+            SkipToChunkEnd(r, chunkEnd);
         }
     }
 

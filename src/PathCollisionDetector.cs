@@ -593,13 +593,13 @@ public static class PathCollisionDetector
             var cy = sumY / count;
             // The radius is half the larger span of the cell centres, plus one cell, and at least
             // one cell. Example with cell 2: centres spanning 4 units give 2 + 2 = 4.
-            var rx = 0.5f * Mathf.Max(maxPx - minPx, maxPy - minPy) + cell;
+            var radius = 0.5f * Mathf.Max(maxPx - minPx, maxPy - minPy) + cell;
             issues.Add(new Issue
             {
                 Kind = kind,
                 LayerIndex = layer,
                 SvgCenter = new Vector2(cx, cy),
-                SvgRadius = Mathf.Max(cell, rx),
+                SvgRadius = Mathf.Max(cell, radius),
             });
         }
 

@@ -11,7 +11,7 @@ public class Tool
         this.name = name;
     }
 
-    public virtual void startUse(Vector3 position, GameObject hitO) { }
+    public virtual void startUse(Vector3 position, GameObject hitObject) { }
 
     public virtual void OnDragging(Vector3 position) { }
 
