@@ -108,10 +108,8 @@ public static class OgreBinaryMeshParser
                 else if (cid == M_MESH_BOUNDS)
                 {
                     // Layout is min x,y,z, max x,y,z, then radius: 28 bytes.
-                    float a1=r.ReadF32(),a2=r.ReadF32(),a3=r.ReadF32(),
-                          b1=r.ReadF32(),b2=r.ReadF32(),b3=r.ReadF32();
-                    mesh.BoundsMin = new Vector3(a1,a2,a3);
-                    mesh.BoundsMax = new Vector3(b1,b2,b3);
+                    mesh.BoundsMin = new Vector3(r.ReadF32(), r.ReadF32(), r.ReadF32());
+                    mesh.BoundsMax = new Vector3(r.ReadF32(), r.ReadF32(), r.ReadF32());
                     mesh.BoundsRadius = r.ReadF32();
                     SkipToChunkEnd(r, cend);
                 }
@@ -211,8 +209,7 @@ public static class OgreBinaryMeshParser
             else if (cid == M_GEOMETRY_VERTEX_BUFFER)
             {
                 ushort bufIdx = r.ReadU16();
-                ushort vtxSizeU16 = r.ReadU16();
-                int vtxSize = vtxSizeU16;
+                int vtxSize = r.ReadU16();
                 // A repeated buffer index overwrites the earlier stride, and its data too when
                 // present.
                 geo.VertexSizes[bufIdx] = vtxSize;

@@ -38,10 +38,10 @@ public static class PathCollisionDetector
     public sealed class ScanOptions
     {
         /// <summary>栅格边长（SVG），最小取 0.5。</summary>
-        public float CellSizeSvg = 2f;
+        public float CellSizeSvg = DefaultCellSizeSvg;
 
         /// <summary>最窄可通行宽度（World），按 ×2 换算为 SVG。</summary>
-        public float MinWidthWorld = 1f;
+        public float MinWidthWorld = DefaultMinWidthWorld;
 
         /// <summary>仅处理这些层下标；null = 自动取「至少有一个 Building/Wall/MeMesh」的层。</summary>
         public int[] LayerFilter;
@@ -235,7 +235,6 @@ public static class PathCollisionDetector
                 // The full depth is used as the half-width, so a wall of depth 1 becomes a band 2
                 // SVG units wide. With no matching wall type the half-width is 1; a matching
                 // type's depth is floored at 0.5.
-                var half = thick;
                 if (wall.positionLine != null && wall.positionLine.Count >= 2)
                 {
                     // Each segment is its own quad under the wall's shared key.
@@ -247,7 +246,7 @@ public static class PathCollisionDetector
                         {
                             OwnerKey = owner,
                             Kind = FootprintKind.Wall,
-                            SvgCorners = SegmentRectCorners(a, b, half),
+                            SvgCorners = SegmentRectCorners(a, b, thick),
                         });
                     }
                 }
