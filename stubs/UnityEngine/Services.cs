@@ -75,7 +75,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 
     public static class Input
@@ -130,7 +129,6 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetString(string key, string value) => Values[key] = value;
-        public static void DeleteKey(string key) => Values.Remove(key);
 
         public static void Save()
         {

@@ -45,7 +45,6 @@ namespace UnityEngine.UI
         public Color color = Color.white;
         readonly VertexHelper mesh = new VertexHelper();
         public RectTransform rectTransform => transform as RectTransform;
-        public int vertexCount => mesh.currentVertCount;
         public void SetVerticesDirty() => OnPopulateMesh(mesh);
         protected virtual void OnPopulateMesh(VertexHelper helper) => helper.Clear();
     }
@@ -103,7 +102,6 @@ namespace TMPro
     {
         string value = "";
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public bool isFocused { get; private set; }
 
         public string text
         {
@@ -112,7 +110,7 @@ namespace TMPro
         }
 
         public void SetTextWithoutNotify(string input) => value = input ?? "";
-        public void Select() => isFocused = true;
+        public void Select() { }
 
         public sealed class OnChangeEvent : UnityEvent<string> { }
     }

@@ -140,7 +140,6 @@ namespace UnityEngine
         public static int RoundToInt(float v) => (int)Math.Round(v);
         public static float Abs(float v) => Math.Abs(v);
         public static float Pow(float v, float p) => (float)Math.Pow(v, p);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
     }

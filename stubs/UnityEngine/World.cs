@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f;
 
         public static Camera main => EngineHost.gameObjects.Where(g => g.activeInHierarchy)
@@ -221,7 +220,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => colors[property] = value;
         public Color GetColor(string property) => colors.TryGetValue(property, out Color c) ? c : Color.black;
         public void SetInt(string property, int value) => ints[property] = value;
-        public int GetInt(string property) => ints.TryGetValue(property, out int v) ? v : 0;
     }
 
     public sealed class MaterialPropertyBlock
